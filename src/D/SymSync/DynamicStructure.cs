@@ -184,7 +184,7 @@ namespace SymSync
                         fi.GetCustomAttributes(typeof(LengthOfStringAttribute), true)[0];
 
                     byte[] buf = new byte[length.Size];
-                    Marshal.Copy(new IntPtr(ptr.ToInt32() + off), buf, 0, buf.Length);
+                    Marshal.Copy(new IntPtr(ptr.ToInt64() + off), buf, 0, buf.Length);
                     int end = Array.FindIndex<byte>(buf, delegate(byte b)
                     {
                         return b == 0;
