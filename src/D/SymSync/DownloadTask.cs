@@ -71,7 +71,6 @@ namespace SymSync
                     if (task != null && task._request != null)
                     {
                         task._request.Abort();
-                        Interlocked.Decrement(ref _runningTasks);
 
                         _logger.WarnFormat("About download task for timeout, ignore file {0}", task._path);
                     }

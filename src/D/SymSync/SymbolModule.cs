@@ -147,10 +147,7 @@ namespace SymSync
 
         public void WaitForDownloadingFiles()
         {
-            while (_runningTasks > 0)
-            {
-                Thread.Sleep(100);
-            }
+            DownloadTask.WaitAllDownloadingTasks();
         }
     }
 }

@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace SymSync.Tests
+{
+    public class DownloadTaskTests
+    {
+        [Fact]
+        public void TimedOutDownloadIsCountedOffOnce()
+        {
+            string root = Directory.CreateTempSubdirectory("symsync").FullName;
+            string old = Directory.GetCurrentDirectory();
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task<TcpClient> client = listener.AcceptTcpClientAsync();
+            File.WriteAllText(Path.Combine(root, "One.cs"), "class One { }\n");
+            Directory.SetCurrentDirectory(root);
+
+            try
+            {
+                using (SourceServer server = new SourceServer(root))
+                {
+                    Uri silent = new Uri("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/Never.cs");
+                    new DownloadTask(silent, "/hang/Never.cs", TimeSpan.FromSeconds(1)).Start();
+                    DownloadTask.WaitAllDownloadingTasks();
+
+                    new DownloadTask(new Uri(server.Url, "One.cs"), "/good/One.cs", TimeSpan.FromSeconds(30)).Start();
+                    DownloadTask.WaitAllDownloadingTasks();
+                }
+
+                Assert.False(Directory.Exists(Path.Combine(root, "hang")));
+                Assert.Equal("class One { }\n", File.ReadAllText(Path.Combine(root, "good", "One.cs")));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(old);
+                listener.Stop();
+                Directory.Delete(root, true);
+            }
+        }
+    }
+}
