@@ -35,14 +35,11 @@ class Handler(BaseHTTPRequestHandler):
     def reply(self, status, body):
         self.send_response(status)
         self.send_header("Content-Length", str(len(body)))
+        self.send_header("Connection", "close")
         self.end_headers()
         self.wfile.write(body)
 
 
-class Server(ThreadingHTTPServer):
-    request_queue_size = 128  # SymSync asks for all of a module's files at once
-
-
-server = Server(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 0), Handler)
+server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 0), Handler)
 print("http://127.0.0.1:%d/" % server.server_port, flush=True)
 server.serve_forever()
