@@ -215,6 +215,22 @@ static char *document_name(const uint8_t *blobs, uint32_t index)
     return name;
 }
 
+/* Reads the u32 row count at p of each table in mask; returns what follows. */
+static const uint8_t *row_counts(uint64_t mask, const uint8_t *p, uint32_t *rows)
+{
+    uint32_t t;
+
+    for (t = 0; t < 64; t++)
+    {
+        if (mask >> t & 1)
+        {
+            rows[t] = u32(p);
+            p += 4;
+        }
+    }
+    return p;
+}
+
 /* Takes the portable PDB at path when its id starts with the image's GUID: its documents and Source Link. */
 static int read_pdb(Module *m, const char *path)
 {
@@ -222,7 +238,6 @@ static int read_pdb(Module *m, const char *path)
     uint8_t *data = read_file(path, &size);
     const uint8_t *pdb = NULL, *tables = NULL, *blobs = NULL, *guids = NULL, *p, *row;
     uint32_t rows[64] = { 0 }, width[8], streams, i, t;
-    uint64_t mask;
     int s, g, b, parent = 2;
 
     if (!data || size < 20 || memcmp(data, "BSJB", 4))
@@ -256,22 +271,8 @@ static int read_pdb(Module *m, const char *path)
     }
 
     /* row counts: the type-system tables from #Pdb, the PDB tables 0x30 to 0x37 from #~ */
-    for (t = 0, mask = u64(pdb + 24), p = pdb + 32; t < 64; t++)
-    {
-        if (mask >> t & 1)
-        {
-            rows[t] = u32(p);
-            p += 4;
-        }
-    }
-    for (t = 0, mask = u64(tables + 8), p = tables + 24; t < 64; t++)
-    {
-        if (mask >> t & 1)
-        {
-            rows[t] = u32(p);
-            p += 4;
-        }
-    }
+    row_counts(u64(pdb + 24), pdb + 32, rows);
+    p = row_counts(u64(tables + 8), tables + 24, rows);
     for (t = 0; t < 0x36; t++)
     {
         if (t != 0x31 && rows[t] >= 2048)
