@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace SymSync.Tests
@@ -16,7 +15,7 @@ namespace SymSync.Tests
             string old = Directory.GetCurrentDirectory();
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            Task<TcpClient> client = listener.AcceptTcpClientAsync();
+            _ = listener.AcceptTcpClientAsync();
             File.WriteAllText(Path.Combine(root, "One.cs"), "class One { }\n");
             Directory.SetCurrentDirectory(root);
 
