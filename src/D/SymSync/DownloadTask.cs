@@ -115,6 +115,9 @@ namespace SymSync
                 {
                     _logger.DebugFormat("Read {0} bytes from {1}", size, task._request.Address);
 
+                    if (!task._auth && !_accept.IsMatch(Encoding.Unicode.GetString(task._buf, 0, size)))
+                        task._auth = true;
+
                     if (task._auth)
                     {
                         if (task._file == null)
@@ -124,7 +127,7 @@ namespace SymSync
                             if (!Directory.Exists(Path.GetDirectoryName(path)))
                                 Directory.CreateDirectory(Path.GetDirectoryName(path));
 
-                            task._file = File.OpenWrite(path);
+                            task._file = File.Create(path);
                         }
 
                         task._file.Write(task._buf, 0, size);
