@@ -21,7 +21,7 @@ namespace SymSync
         [LengthOfString(256)]
         public string LoadedPdbName;
         public UInt32 CVSig;
-        [LengthOfString(3 * 260)]
+        [LengthOfString(3 * Win32.MAX_PATH)]
         public string CVData;
         public UInt32 PdbSig;
         public Guid PdbSig70;
