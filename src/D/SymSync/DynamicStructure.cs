@@ -205,9 +205,7 @@ namespace SymSync
                 }
                 else if (fi.FieldType.IsPrimitive || fi.FieldType == typeof(IntPtr) || fi.FieldType == typeof(Guid))
                 {
-                    object o = Read(ptr, off, fi.FieldType);
-
-                    fi.SetValue(v, o);
+                    fi.SetValue(v, Read(ptr, off, fi.FieldType));
 
                     off += Marshal.SizeOf(fi.FieldType);
                 }
