@@ -170,13 +170,13 @@ namespace SymSync
             return Generate<T>(_ptr);
         }
 
-        public static T2 Generate<T2>(IntPtr ptr)
+        public static T0 Generate<T0>(IntPtr ptr)
         {
-            T2 v = (T2)Activator.CreateInstance(typeof(T2));
+            T0 v = (T0)Activator.CreateInstance(typeof(T0));
 
             int off = 0;
 
-            foreach (FieldInfo fi in typeof(T2).GetFields())
+            foreach (FieldInfo fi in typeof(T0).GetFields())
             {
                 if (fi.IsDefined(typeof(LengthOfStringAttribute), true) && fi.FieldType == typeof(string))
                 {
